@@ -64,7 +64,7 @@ namespace oraback
             Da.InsertCommand = objCmdBuilder.GetInsertCommand();
 
             // Only changed rows are sent, and they are matched to the table named by table.
-            Da.Update(Ds.GetChanges(), table);
+            Da.Update(Ds, table);
 
             Da.Dispose();
             // The caller's connection is closed and disposed here, so it cannot be reused after
@@ -91,11 +91,11 @@ namespace oraback
             {
                 Cmd.ExecuteNonQuery();
             }
-            catch
+            catch (Exception er)
             {
-                // The original error is replaced by an exception whose message is the SQL text.
-                // The connection is disposed only when the statement succeeds.
-                throw new Exception(SQL);
+                // The original error is kept as the inner exception of one whose message is the SQL text.
+                Dispose(Conn);
+                throw new Exception(SQL, er);
             }
             Dispose(Conn);
         }
@@ -213,13 +213,14 @@ namespace oraback
         public void GetDataSet(System.Data.SqlClient.SqlConnection conn, string sql, DataSet Ds, string table)
         {
             // Opens the connection when needed so that Fill runs on an already open connection.
+            System.Data.ConnectionState State = conn.State;
             if (conn.State != System.Data.ConnectionState.Open)
             {
                 conn.Open();
             }
             SqlDataAdapter da = new SqlDataAdapter(sql, conn);
             da.Fill(Ds, table);
-            if (conn.State != System.Data.ConnectionState.Open)
+            if (State != System.Data.ConnectionState.Open)
                 conn.Close();
 
         }
@@ -236,7 +237,7 @@ namespace oraback
             Da.DeleteCommand = objCmdBuilder.GetDeleteCommand();
             Da.InsertCommand = objCmdBuilder.GetInsertCommand();
 
-            Da.Update(Ds.GetChanges(), table);
+            Da.Update(Ds, table);
 
             Da.Dispose();
             // The connection passed in is left closed after the update.

@@ -39,6 +39,7 @@ namespace oraback
             var Conn = D.GetConnection("access.db");
             D.updataToDataSet(Conn, "select * from t", Ds, "t");
             Assert.Equal(ConnectionState.Closed, Conn.State);
+            D.updataToDataSet(D.GetConnection("access.db"), "select * from t", Ds, "t");
             Ds = new DataSet();
             D.GetDataSet(D.GetConnection("access.db"), "select group_concat(name) from t", Ds, "t");
             Assert.Equal("zhao,wang,sun", Ds.Tables["t"].Rows[0][0]);
@@ -81,6 +82,7 @@ namespace oraback
             Ds.Tables["t"].Rows[0]["name"] = "hall";
             Ds.Tables["t"].Rows[1].Delete();
             Ds.Tables["t"].Rows.Add(3, "store", 7);
+            D.updataToDataSet(Conn, "select * from t", Ds, "t");
             D.updataToDataSet(Conn, "select * from t", Ds, "t");
             Ds = new DataSet();
             D.GetDataSet(Conn, "select group_concat(name || size) from t", Ds, "t");
