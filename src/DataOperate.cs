@@ -108,8 +108,7 @@ namespace oraback
         public object GetControlValue(object webControl)
         {
             if (webControl == null) return "";
-            string WebControlType = webControl.GetType().FullName;
-            object values = (object)System.DBNull.Value;
+            object values = System.DBNull.Value;
             if (Convert.ToString(values).Length == 0)
             {
                 values = System.DBNull.Value;
