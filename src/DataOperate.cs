@@ -204,9 +204,9 @@ namespace oraback
             String consqldb = "user id=" + user + ";password=" + pwd + ";";
             consqldb += "initial catalog=bsreport;Server=" + source + ";";
             consqldb += "Connect Timeout=30";
-            System.Data.SqlClient.SqlConnection oldb = new System.Data.SqlClient.SqlConnection(consqldb);
-            oldb.Open();
-            return oldb;
+            System.Data.SqlClient.SqlConnection sqldb = new System.Data.SqlClient.SqlConnection(consqldb);
+            sqldb.Open();
+            return sqldb;
         }
 
         public void GetDataSet(System.Data.SqlClient.SqlConnection conn, string sql, DataSet Ds, string table)
